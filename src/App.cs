@@ -1,5 +1,6 @@
 using System.Windows;
 using Microsoft.Win32;
+using System.IO;
 using System.IO.Pipes;
 
 namespace EvmeDor;
