@@ -16,7 +16,7 @@ public sealed class ApiException(string code, string message) : Exception(messag
 
 public sealed class Api
 {
-    public static readonly Uri Base = new("https://api.storefront.example/");
+    public static readonly Uri Base = new(Environment.GetEnvironmentVariable("UNBOXED_API") ?? "https://api.storefront.example/");
     public const string AccountUrl = "https://account.storefront.example";
     public const string StoreUrl = "https://apps.storefront.example";
     private static readonly HttpClient Http = new() { BaseAddress = Base, Timeout = TimeSpan.FromMinutes(30) };

@@ -13,6 +13,7 @@ public sealed class AppDetails
 {
     [JsonPropertyName("requirements")]
     public JsonElement RequirementsRaw { get; set; }
+    [JsonIgnore]
     public Dictionary<string, string> Requirements =>
         RequirementsRaw.ValueKind == JsonValueKind.Object ? JsonSerializer.Deserialize<Dictionary<string, string>>(RequirementsRaw) ?? new() : new();
     public List<string> Highlights { get; set; } = new();
