@@ -52,9 +52,14 @@ public partial class MainWindow : Window
 
     protected override void OnClosing(CancelEventArgs e)
     {
-        if (!_quitting && _prefs.KeepInTray) { e.Cancel = true; Hide(); return; }
-        _tray.Dispose();
+        if (!_quitting && _prefs.KeepInTray) { e.Cancel = true; Hide(); }
         base.OnClosing(e);
+    }
+
+    protected override void OnClosed(EventArgs e)
+    {
+        _tray.Dispose();
+        base.OnClosed(e);
     }
 
     /// <summary>unboxed://app/&lt;id&gt; opens that app's page.</summary>
@@ -70,7 +75,6 @@ public partial class MainWindow : Window
     {
         if (_link is null || Apps.ItemsSource is null) return;
         Apps.SelectedItem = Apps.Items.OfType<CatalogApp>().FirstOrDefault(a => a.Id == _link);
-        Apps.ScrollIntoView(Apps.SelectedItem);
         _link = null;
     }
 

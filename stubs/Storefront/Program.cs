@@ -46,8 +46,9 @@ app.MapPost("/login.php", (JsonObject body) =>
     var acc = data["accounts"]!.AsArray().FirstOrDefault(x =>
         (string?)x!["email"] == (string?)body["email"] && (string?)x!["password"] == (string?)body["password"]);
     if (acc is null) return Error(401, "invalid_credentials");
-    if (acc["code"] is { } code && body["code"] is null) return Error(401, "code_required");
-    if (acc["code"] is { } want && (string?)body["code"] != (string?)want) return Error(401, "invalid_code");
+    var code = (string?)acc["code"];
+    if (code is not null && body["code"] is null) return Error(401, "code_required");
+    if (code is not null && (string?)body["code"] != code) return Error(401, "invalid_code");
     var user = acc.DeepClone().AsObject();
     user.Remove("password");
     user.Remove("code");
