@@ -7,12 +7,12 @@ namespace EvmeDor;
 
 public partial class App : Application
 {
-    const string PipeName="EvmeDor.Single";
+    static readonly string PipeName="EvmeDor.Single."+System.Diagnostics.Process.GetCurrentProcess().SessionId;
     System.Threading.Mutex? _single;
 
     protected override void OnStartup(StartupEventArgs e)
     {
-        _single=new System.Threading.Mutex(true,@"Global\EvmeDor",out bool first);
+        _single=new System.Threading.Mutex(true,@"Local\EvmeDor",out bool first);
         var link=e.Args.FirstOrDefault(a=>a.StartsWith("unboxed://",StringComparison.OrdinalIgnoreCase));
         if(!first)
         {
